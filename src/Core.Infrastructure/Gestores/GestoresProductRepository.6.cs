@@ -182,7 +182,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
             throw new InvalidOperationException("URL da imagem do produto invalida.");
         }
 
-        var client = jb.CreateClient(nameof(GestoresProductRepository));
+        var client = httpClientFactory.CreateClient(nameof(GestoresProductRepository));
         client.Timeout = TimeSpan.FromSeconds(20);
 
         using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);

@@ -501,7 +501,7 @@ limit 1
         GestoresSettings settings,
         ProductRegistrationOptions options,
         long productId,
-        bool newProduct,
+        bool isNewProduct,
         List<string> actions,
         CancellationToken cancellationToken)
     {

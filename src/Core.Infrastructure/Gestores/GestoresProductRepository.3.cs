@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Core.Application.Abstractions;
-using Core.Domain.GeneralTables;
 using Core.Domain.Products;
 using Core.Domain.Settings;
 using Dapper;
@@ -509,7 +508,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
 
             // Interstate row: an inbound rule takes "OT" as origin and the branch UF as
             // destination, while any other direction uses the reverse.
-            if (ResolveOperationDirection(rule) == IcmsCfopOperationDirection.Entrada)
+            if (ResolveOperationDirection(rule) == IcmsOperationDirection.Incoming)
                 AddIcmsDetail(details, seen, normalized, tipo, "OT", originUf, cfopInterestadual);
             else
                 AddIcmsDetail(details, seen, normalized, tipo, originUf, "OT", cfopInterestadual);

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using Core.Application.Abstractions;
-using Core.Domain.Fiscal;
 using Core.Domain.Products;
 using Core.Domain.Settings;
 using Dapper;

@@ -162,10 +162,10 @@ limit 1
     /// Example: seq 41 becomes 42, and 42 is returned.
     /// </summary>
     private static async Task<int> NextSequenceAsync(
-        string table,
         NpgsqlConnection connection,
-        int cadastroBranch,
         NpgsqlTransaction transaction,
+        string table,
+        int cadastroBranch,
         CancellationToken cancellationToken)
     {
         if (!GestoresSequenceColumns.TryGetCodeColumn(table, out _))

@@ -1,6 +1,7 @@
 namespace Core.Infrastructure;
 
 using Core.Application.Abstractions;
+using Core.Application.Products;
 using Core.Infrastructure.Gestores;
 using Core.Infrastructure.Imports;
 using Core.Infrastructure.MixFiscal;
@@ -20,6 +21,7 @@ public static class DependencyInjection
     {
         services.AddSingleton<ICoreSettingsStore, FileCoreSettingsStore>();
         services.AddSingleton<ISefazGtinCertificateStore, SefazGtinCertificateStore>();
+        services.AddSingleton<FiscalDescriptionService>();
         services.AddHttpClient<IMixFiscalConsultaClient, MixFiscalConsultaClient>();
         services.AddHttpClient<IOneCoreClient, OneCoreClient>();
         services.AddHttpClient<IRemoteEngineJobClient, RemoteEngineJobClient>();

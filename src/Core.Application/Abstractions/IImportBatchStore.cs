@@ -1,0 +1,5 @@
+namespace Core.Application.Abstractions;
+
+public interface IImportBatchStore
+{
+}

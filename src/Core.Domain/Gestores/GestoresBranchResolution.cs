@@ -1,0 +1,3 @@
+namespace Core.Domain.Gestores;
+
+public sealed record GestoresBranchResolution(int OperationalBranch, int CadastroBranch, bool SharedCadastro);

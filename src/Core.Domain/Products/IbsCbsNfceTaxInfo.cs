@@ -1,0 +1,6 @@
+namespace Core.Domain.Products;
+
+public sealed record IbsCbsNfceTaxInfo
+{
+    public string TipoDocumento { get; init; } = string.Empty;
+}

@@ -1,0 +1,3 @@
+namespace Core.Domain.Settings;
+
+public sealed record GestoresStatus(bool Valid, string Message, IReadOnlyList<string> MissingSequences);
