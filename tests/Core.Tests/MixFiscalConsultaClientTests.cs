@@ -53,6 +53,7 @@ public class MixFiscalConsultaClientTests(GestoresDatabase database) : IClassFix
         Assert.NotNull(product);
         Assert.Equal(("7894321000016", "AGUA DE COCO NATURAL 1L"), (product.Barcode, product.Description));
         Assert.Equal("ICMS CST 000 - ICMS 18% - FCP 2% - CBenef SP000202", product.Icms.Description);
+        Assert.Equal("PIS/COFINS CST 01 - PIS 1.65% - COFINS 7.6%", product.PisCofins.Description);
         Assert.Equal("IBS/CBS CST 000 - Class 000001 - IBS UF 0.1% - CBS 0.9%", product.IbsCbs.Description);
     }
 

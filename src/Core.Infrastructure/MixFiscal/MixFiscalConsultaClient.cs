@@ -152,7 +152,7 @@ public sealed class MixFiscalConsultaClient : IMixFiscalConsultaClient
     {
         return new Dictionary<string, string>
         {
-            ["ean"] = request.Query.All(char.IsDigit) ? request.Query.TrimStart('0') : request.Query,
+            [request.Query.All(char.IsDigit) ? "ean" : "descricao"] = request.Query.All(char.IsDigit) ? request.Query.TrimStart('0') : request.Query,
             ["version"] = "v2"
         };
     }
