@@ -91,6 +91,25 @@ public class ProductRegistrationTests(GestoresDatabase database) : IClassFixture
     }
 
     [Fact]
+    public async Task APhotoThatCannotBeWrittenIsAWarningAndTheProductIsStillSaved()
+    {
+        await database.ExecuteAsync("update seg_tabela set seq = 0 where tabela = 'est_produto_foto'");
+        try
+        {
+            var result = await RegisterAsync(Options(Candidate("7894900000086") with { UploadedImageBase64 = WidePng() }));
+
+            Assert.True(result.Success, result.Message);
+            Assert.StartsWith("A foto recebida não foi gravada no Gestores:", Assert.Single(result.Warnings));
+            Assert.Equal("7894900000086", await database.ScalarAsync<string>("select cod_barra from est_produto where id_produto = @Id", new { Id = result.ProductId }));
+            Assert.Equal(0, await database.ScalarAsync<int>("select seq from seg_tabela where tabela = 'est_produto_foto'"));
+        }
+        finally
+        {
+            await database.ExecuteAsync("update seg_tabela set seq = 1 where tabela = 'est_produto_foto'");
+        }
+    }
+
+    [Fact]
     public async Task RegisteringAgainCorrectsTheProductAndTheSameTaxesReuseTheirSetups()
     {
         var first = await RegisterAsync(Options(Candidate("7894900000024")));

@@ -42,6 +42,9 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
 
         try
         {
+            // A failed photo statement aborts only what follows this savepoint, so the product can
+            // still be committed with the failure as a warning.
+            await transaction.SaveAsync("produto_foto", cancellationToken);
             var productBranch = await connection.ExecuteScalarAsync<int?>(new CommandDefinition(
                 """
                 select p.cod_filial
@@ -149,6 +152,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
+            await transaction.RollbackAsync("produto_foto", cancellationToken);
             warnings.Add($"A foto recebida não foi gravada no Gestores: {exception.Message}");
         }
     }
