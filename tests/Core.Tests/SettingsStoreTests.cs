@@ -59,6 +59,17 @@ public class SettingsStoreTests
     }
 
     [Fact]
+    public async Task SaveWithEverySecretGivenReplacesSecretsThatCanNoLongerBeOpened()
+    {
+        await _store.SaveAsync(Sample("senha-1"), CancellationToken.None);
+        File.Delete(Path.Combine(_dataDir, "core-secret.key"));
+
+        await _store.SaveAsync(Sample("senha-2"), CancellationToken.None);
+
+        Assert.Equal("senha-2", (await _store.GetCoreAsync(CancellationToken.None)).Gestores.Password);
+    }
+
+    [Fact]
     public async Task PlainSecretsWrittenByHandAreEncryptedWhenLoaded()
     {
         File.WriteAllText(SettingsPath, """{ "mixFiscal": { "baseUrl": "http://x", "token": "plano" } }""");

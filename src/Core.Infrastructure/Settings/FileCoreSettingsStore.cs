@@ -67,23 +67,22 @@ public sealed class FileCoreSettingsStore : ICoreSettingsStore
         var existing = await ReadExistingSettingsAsync(cancellationToken);
         if (existing is not null)
         {
-            var current = UnprotectSettings(existing);
             var gestores = settings.Gestores;
             if (string.IsNullOrWhiteSpace(gestores.Username))
             {
-                gestores = gestores with { Username = current.Gestores.Username };
+                gestores = gestores with { Username = UnprotectSecret(existing.Gestores.Username) };
             }
 
             if (string.IsNullOrWhiteSpace(gestores.Password))
             {
-                gestores = gestores with { Password = current.Gestores.Password };
+                gestores = gestores with { Password = UnprotectSecret(existing.Gestores.Password) };
             }
 
             settings = settings with
             {
                 MixFiscal = settings.MixFiscal with
                 {
-                    Token = string.IsNullOrWhiteSpace(settings.MixFiscal.Token) ? current.MixFiscal.Token : settings.MixFiscal.Token,
+                    Token = string.IsNullOrWhiteSpace(settings.MixFiscal.Token) ? UnprotectSecret(existing.MixFiscal.Token) : settings.MixFiscal.Token,
                 },
                 Gestores = gestores,
             };
