@@ -12,7 +12,6 @@ using Core.Domain.Products;
 using Core.Domain.Settings;
 using Dapper;
 using Npgsql;
-using System.Text.Json.Nodes;
 
 namespace Core.Infrastructure.Gestores;
 

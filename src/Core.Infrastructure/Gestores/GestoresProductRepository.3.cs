@@ -1,6 +1,3 @@
-using System.Data.Common;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Domain.Products;
 using Core.Domain.Settings;

@@ -1,10 +1,6 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Core.Application.Abstractions;
 using Core.Domain.Products;
 using Core.Domain.Settings;
-using Npgsql;
 
 namespace Core.Infrastructure.Gestores;
 

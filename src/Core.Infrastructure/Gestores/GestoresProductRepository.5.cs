@@ -1,6 +1,5 @@
 using System.Data;
 using System.Globalization;
-using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Domain.Products;
 using Core.Domain.Settings;

@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Net.Http;
 using Core.Application.Abstractions;
 using Core.Domain.Gestores;
 using Core.Domain.Settings;

@@ -1,14 +1,8 @@
 using System.Data;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Domain.Gestores;
-using Core.Domain.Products;
-using Core.Domain.Settings;
-using Dapper;
-using Npgsql;
 
 namespace Core.Infrastructure.Gestores;
 

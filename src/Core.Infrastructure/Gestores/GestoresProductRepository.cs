@@ -1,9 +1,5 @@
-using System.Collections.Concurrent;
 using System.Data;
-using System.Data.Common;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Channels;
 using Core.Application.Abstractions;
 using Core.Domain.Products;
 using Core.Domain.Settings;

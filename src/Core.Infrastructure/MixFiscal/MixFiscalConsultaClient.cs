@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using Core.Application.Abstractions;
 using Core.Application.Products;
