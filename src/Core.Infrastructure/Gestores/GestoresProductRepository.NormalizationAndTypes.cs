@@ -201,10 +201,10 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
 
         // Invariant culture is tried first, so "1,234" parses as 1234 rather than 1.234. Only text
         // that invariant parsing rejects, such as "1.234,5", falls back to pt-BR.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariantResult) ||
-            decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out invariantResult))
+        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var parsed) ||
+            decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("pt-BR"), out parsed))
         {
-            return decimal.Round(invariantResult, 4, MidpointRounding.AwayFromZero);
+            return decimal.Round(parsed, 4, MidpointRounding.AwayFromZero);
         }
 
         // Unparseable text becomes 0 instead of throwing, so a malformed value cannot be told

@@ -451,11 +451,11 @@ limit 1
 
             // Each inserted row consumes its own sequence number, which forms both the composite
             // id and cod_pr_preco.
-            var columnSequence = await NextSequenceAsync(connection, transaction, "est_produto_preco", settings.CadastroBranch, cancellationToken);
+            var sequence = await NextSequenceAsync(connection, transaction, "est_produto_preco", settings.CadastroBranch, cancellationToken);
             await InsertDynamicAsync(connection, transaction, schemas, "est_produto_preco", new Dictionary<string, object?>
             {
-                ["id_pr_preco"] = ComposeId(settings.CadastroBranch, columnSequence),
-                ["cod_pr_preco"] = columnSequence,
+                ["id_pr_preco"] = ComposeId(settings.CadastroBranch, sequence),
+                ["cod_pr_preco"] = sequence,
                 ["id_produto"] = productId,
                 ["cod_filial"] = branch,
                 ["preco_custo"] = 0,

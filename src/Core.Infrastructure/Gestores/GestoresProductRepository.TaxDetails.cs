@@ -41,13 +41,13 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
             inserted++;
         }
 
-        foreach (var nfeDetail in normalized.NfceDetails)
+        foreach (var nfceDetail in normalized.NfceDetails)
         {
-            var existing = await FindIbsCbsDetailEquivalentIdsAsync(connection, transaction, schemas, "cal_ibs_cbs_nfce", nfeDetail, cancellationToken);
+            var existing = await FindIbsCbsDetailEquivalentIdsAsync(connection, transaction, schemas, "cal_ibs_cbs_nfce", nfceDetail, cancellationToken);
             if (existing.Contains(calcId))
                 continue;
 
-            await InsertIbsCbsNfceDetailAsync(connection, transaction, schemas, calcId, cadastroBranch, nfeDetail, cancellationToken);
+            await InsertIbsCbsNfceDetailAsync(connection, transaction, schemas, calcId, cadastroBranch, nfceDetail, cancellationToken);
             inserted++;
         }
 

@@ -194,8 +194,8 @@ public sealed partial class GestoresProductRepository(IHttpClientFactory httpCli
 
         await using var connection = new NpgsqlConnection(settings.ToConnectionString());
         await connection.OpenAsync(cancellationToken);
-        var operatorUserId = await ResolveAuditUserAsync(connection, options, cancellationToken);
-        CurrentAuditUser.Value = operatorUserId;
+        var auditUser = await ResolveAuditUserAsync(connection, options, cancellationToken);
+        CurrentAuditUser.Value = auditUser;
 
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken);
         try
