@@ -25,13 +25,6 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
     {
         var imageUrl = options.Product.ImageUrl.Trim();
         var uploadedImage = options.Product.UploadedImageBase64.Trim();
-        if (!schemas.ContainsKey("est_produto_foto") &&
-            string.IsNullOrWhiteSpace(imageUrl) &&
-            string.IsNullOrWhiteSpace(uploadedImage))
-        {
-            return;
-        }
-
         if (!schemas.ContainsKey("est_produto_foto") ||
             (string.IsNullOrWhiteSpace(imageUrl) && string.IsNullOrWhiteSpace(uploadedImage)))
         {

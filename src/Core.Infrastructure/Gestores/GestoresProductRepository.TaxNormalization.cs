@@ -324,8 +324,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
             // empty keeps the product-level value.
             var merged = MergeIbsCbsCommon(common, source);
             var ufOrigem = NormalizeUpper(merged.GetValueOrDefault("uf_origem")?.ToString());
-            var ufDestino = ufOrigem;
-            if (string.IsNullOrWhiteSpace(ufOrigem) || string.IsNullOrWhiteSpace(ufDestino))
+            if (string.IsNullOrWhiteSpace(ufOrigem))
             {
                 continue;
             }
@@ -335,7 +334,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
             {
                 var values = new Dictionary<string, object?>(merged)
                 {
-                    ["uf_destino"] = ufDestino,
+                    ["uf_destino"] = ufOrigem,
                     ["tipo"] = operationType,
                     ["id_sub_tipo"] = source.Nfe?.IdSubTipo
                 };

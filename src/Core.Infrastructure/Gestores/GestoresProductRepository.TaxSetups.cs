@@ -85,7 +85,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
         string barcode,
         CancellationToken cancellationToken)
     {
-        var row = (await connection.QueryAsync<TaxReferenceRow>(new CommandDefinition(
+        return (await connection.QueryAsync<TaxReferenceRow>(new CommandDefinition(
             """
             select
                 cod_produto as ProductCode,
@@ -111,8 +111,6 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
             new { settings.Branch, settings.CadastroBranch, Ncm = ncm, Barcode = barcode },
             transaction,
             cancellationToken: cancellationToken))).Select(ToTaxReference).FirstOrDefault();
-
-        return row;
     }
 
     /// <summary>
@@ -577,7 +575,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
         AddComparisonPredicates(predicates, parameters, schemas, detailTable, "d", normalized, ["cod_filial"]);
 
         var sql =
-            $"select c.id_calc_ibs_cbs\n" +
+            "select c.id_calc_ibs_cbs\n" +
             "from cal_ibs_cbs c\n" +
             $"join {detailTable} d on d.id_calc_ibs_cbs = c.id_calc_ibs_cbs\n" +
             $"where {string.Join("\n  and ", predicates)}\n" +
