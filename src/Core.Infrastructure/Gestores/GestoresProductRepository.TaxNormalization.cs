@@ -154,7 +154,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
     /// <summary>
     /// UFs left blank fall back to the branch UF, and a missing type defaults to "V".
     /// </summary>
-    private static Dictionary<string, object?> NormalizeIcms(IcmsTaxInfo icms, int cadastroBranch, string? cbenef, string branchUf) =>
+    private static Dictionary<string, object?> NormalizeIcms(IcmsTaxInfo icms, int cadastroBranch, string? cbenef, string? branchUf) =>
         new()
         {
             ["cod_filial"] = cadastroBranch,
@@ -228,7 +228,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
         IbsCbsTaxInfo ibsCbs,
         IReadOnlyList<IbsCbsTaxInfo> sharedDetails,
         int cadastroBranch,
-        string branchUf)
+        string? branchUf)
     {
         var ufOrigem = NormalizeUpper(ibsCbs.UfOrigem) ?? NormalizeUpper(branchUf);
         if (string.IsNullOrWhiteSpace(ufOrigem))
@@ -270,7 +270,7 @@ public sealed partial class GestoresProductRepository : IGestoresProductReposito
     private static IReadOnlyList<IbsCbsTaxInfo> BuildIbsCbsDetailSources(
         IbsCbsTaxInfo primary,
         IReadOnlyList<IbsCbsTaxInfo> sharedDetails,
-        string branchUf)
+        string? branchUf)
     {
         // The primary entry's own UF, or else the branch UF, becomes the fallback for shared
         // details that lack one.
